@@ -30,6 +30,7 @@ public static class AuthErrors
             AuthErrorCode.Internal => "auth.error.internal",
             AuthErrorCode.InvalidBirthDate => "auth.error.invalid_birth_date",
             AuthErrorCode.AgeRequirementNotMet => "auth.error.age_requirement",
+            AuthErrorCode.InvalidCredentials => "auth.error.invalid_credentials",
             _ => "auth.error.unknown",
         };
     }

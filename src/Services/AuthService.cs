@@ -30,7 +30,7 @@ public sealed class AuthService
     public AuthService()
         : this(
             new HttpClient { Timeout = TimeSpan.FromSeconds(30) },
-            DefaultApiRoot
+            ServerSettings.ApiRoot
         ) { }
 
     public AuthService(HttpClient http, string apiRoot)

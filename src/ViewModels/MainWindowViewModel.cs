@@ -21,6 +21,7 @@ using CommunityToolkit.Mvvm.Input;
 using GallaVan.Models;
 using System.Globalization;
 using GallaVan.Services;
+using GallaVan.ViewModels.Screens;
 using System.ComponentModel;
 using Velopack;
 
@@ -445,6 +446,46 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>Request closing the launcher window (set by the view; invoked after the game starts).</summary>
     public Action? RequestClose { get; set; }
 
+    // ── Window screens and header (the layout reads these) ──
+    public SettingsViewModel Settings => App.Settings;
+
+    private const string CommunityUrl = "https://community.game-updates.example/";
+
+    /// <summary>Localized name of the selected region.</summary>
+    public string CurrentServerStatus => Regions.ElementAtOrDefault(SelectedRegionIndex)?.LocalizedDisplayName ?? string.Empty;
+
+    public bool CurrentServerOnline => Regions.ElementAtOrDefault(SelectedRegionIndex)?.IsAvailable == true;
+
+    /// <summary>The latest build line, or the "no build published" text while the manifest is missing.</summary>
+    public string NtpStatusText =>
+        LatestManifest is null ? Loc["status.no_build_published"] : $"{Loc["status.latest_build"]} {LatestManifest.Version}";
+
+    public Color NtpStatusColor => LatestManifest is null ? Colors.IndianRed : Colors.MediumSeaGreen;
+
+    /// <summary>"fetching" until the feed answers, then "live" or "placeholder" (the seed rows stay).</summary>
+    [ObservableProperty]
+    private string _newsSourceLabel = "fetching";
+
+    [RelayCommand]
+    private void OpenUrl(string? key)
+    {
+        switch (key)
+        {
+            case "options":
+                Settings.ContentVisibility = ContentVisibility.Options;
+                break;
+            case "discord":
+                UrlOpener.TryOpen(CommunityUrl);
+                break;
+        }
+    }
+
+    partial void OnSelectedRegionIndexChanged(int value)
+    {
+        OnPropertyChanged(nameof(CurrentServerStatus));
+        OnPropertyChanged(nameof(CurrentServerOnline));
+    }
+
     public ObservableCollection<MarkdownBlock> PatchNoteBlocks { get; } = new();
 
     public string? LatestPatchNotes => LatestManifest?.PatchNotes;
@@ -469,6 +510,10 @@ public partial class MainWindowViewModel : ViewModelBase
             OnPropertyChanged(nameof(InstalledVersionLabel));
             OnPropertyChanged(nameof(LauncherUpdateDownloadingLabel));
             OnPropertyChanged(nameof(PrimaryActionTooltip));
+            OnPropertyChanged(nameof(CurrentServerStatus));
+            OnPropertyChanged(nameof(NtpStatusText));
+            // The news title converter localizes the tab key, so the key is re-read.
+            OnPropertyChanged(nameof(SelectedNewsCategory));
         };
 
         // Banner carousel — three slides; advances once per BannerIntervalMs.
@@ -629,11 +674,17 @@ public partial class MainWindowViewModel : ViewModelBase
             // FilteredNewsItems is computed, so the view must be told that the source list
             // changed.
             OnPropertyChanged(nameof(FilteredNewsItems));
+            NewsSourceLabel = "live";
         }
         catch (Exception)
         {
             // Expected when the feed is unreachable — the local placeholder
             // seed stays intact.
+        }
+        finally
+        {
+            // Rows that came from the feed earlier stay live; otherwise the seed is showing.
+            if (NewsSourceLabel != "live") NewsSourceLabel = "placeholder";
         }
     }
 
@@ -799,7 +850,7 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var baseUrl = $"https://releases.game-updates.example/game/{channel}";
+        var baseUrl = $"{ServerSettings.ReleasesRoot}/game/{channel}";
         var filesJsonUrl = $"{baseUrl}/files.json";
 
         FileManifest fileManifest;
@@ -1130,7 +1181,7 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var baseUrl = $"https://releases.game-updates.example/game/{channel}";
+        var baseUrl = $"{ServerSettings.ReleasesRoot}/game/{channel}";
         var filesJsonUrl = $"{baseUrl}/files.json";
 
         StatusLine = Loc["status.downloading"];
@@ -1284,6 +1335,8 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(nameof(HasPatchNotes));
         OnPropertyChanged(nameof(IsManifestUnavailable));
         OnPropertyChanged(nameof(PrimaryActionTooltip));
+        OnPropertyChanged(nameof(NtpStatusText));
+        OnPropertyChanged(nameof(NtpStatusColor));
         // The manifest feeds CanRunPrimary, so both commands that use it must re-query.
         PrimaryActionCommand.NotifyCanExecuteChanged();
         VerifyFilesCommand.NotifyCanExecuteChanged();

@@ -73,6 +73,8 @@ public partial class SettingsWindowViewModel : ObservableObject
     }
 
     public string InstallDirDisplay => _installDir;
+    public string Subtitle => InstallDirDisplay;
+    public bool IsGameRunning => _isGameRunning;
 
     public ObservableCollection<DisplayModeOption> DisplayModes { get; }
     /// <summary>

@@ -1,0 +1,8 @@
+namespace GallaVan.Models;
+
+public enum DisplayMode
+{
+    Fullscreen,
+    WindowedFullscreen,
+    Windowed,
+}
