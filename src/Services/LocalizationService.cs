@@ -41,9 +41,12 @@ public sealed class LocalizationService : INotifyPropertyChanged
         }
         _current = table;
         CurrentCode = code;
-        // "Item[]" refreshes every indexer binding ({svc:Tr key}, Loc[key]).
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentCode)));
+        // Avalonia's indexer bindings ({svc:Tr key}, Loc[key]) refresh on "Item"; "Item[]" is the
+        // name other .NET listeners use for indexers.
+        foreach (var name in new[] { "Item", "Item[]", nameof(CurrentCode) })
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
     }
 
     private static Dictionary<string, string>? Load(string code)

@@ -456,9 +456,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public bool CurrentServerOnline => Regions.ElementAtOrDefault(SelectedRegionIndex)?.IsAvailable == true;
 
-    /// <summary>The latest build line, or the "no build published" text while the manifest is missing.</summary>
+    /// <summary>The short latest-build line of the left rail; "no build" while the manifest is missing.</summary>
     public string NtpStatusText =>
-        LatestManifest is null ? Loc["status.no_build_published"] : $"{Loc["status.latest_build"]} {LatestManifest.Version}";
+        LatestManifest is null ? Loc["status.build_none"] : $"{Loc["status.latest_build"]} {LatestManifest.Version}";
 
     public Color NtpStatusColor => LatestManifest is null ? Colors.IndianRed : Colors.MediumSeaGreen;
 

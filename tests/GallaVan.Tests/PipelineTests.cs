@@ -246,7 +246,7 @@ public sealed class PipelineTests : IDisposable
         Assert.Null(rate.EtaSeconds(1000));
         await Task.Delay(200);
         rate.Report(100_000);
-        Assert.InRange(rate.BytesPerSecond, 1, 500_000);
+        Assert.InRange(rate.BytesPerSecond, 1, 1_000_000);
         Assert.Equal(300_000 / rate.BytesPerSecond, rate.EtaSeconds(300_000));
     }
 

@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(GallaVan.Tests.TestAppBuilder))]
+// Tests point XDG_DATA_HOME at their own folders, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GallaVan.Tests;
 
