@@ -25,7 +25,7 @@ namespace GallaVan.Views
                     Margin = new Thickness(0, 0, 0, 8),
                 };
                 button.Bind(StyledElement.ThemeProperty, new DynamicResourceExtension("NewsRowButton"));
-                // CanOpen gates the button separately from the command, so a row can be disabled
+                // IsReadable gates the button separately from the command, so a row can be disabled
                 // even when the command can run.
                 button.Bind(InputElement.IsEnabledProperty, new Binding("IsReadable"));
                 // The command lives on the window's view model, so the binding climbs to the
