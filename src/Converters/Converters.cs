@@ -71,7 +71,7 @@ public static class NewsCategoryConverter
 public static class NewsSourceBadgeConverter
 {
     public static readonly IValueConverter ToDisplay =
-        new FuncValueConverter<string?, string?>(label => label?.ToUpperInvariant());
+        new FuncValueConverter<string?, string?>(label => label is null ? null : LocalizationService.Instance["news.source." + label]);
 }
 
 /// <summary>IsFullDashboard to the Options screen's detail label.</summary>

@@ -9,11 +9,6 @@ public sealed class PauseTokenSource
 
     public PauseToken Token => new(this);
 
-    public bool IsPaused
-    {
-        get { lock (_gate) return _paused is not null; }
-    }
-
     public void Pause()
     {
         lock (_gate) _paused ??= new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -46,8 +41,6 @@ public readonly struct PauseToken
     internal PauseToken(PauseTokenSource source) => _source = source;
 
     public static PauseToken None => default;
-
-    public bool IsPaused => _source?.IsPaused == true;
 
     /// <summary>Completes at once unless paused; then on resume, or cancelled with <paramref name="ct"/>.</summary>
     public Task WaitIfPausedAsync(CancellationToken ct) => _source?.WaitWhilePausedAsync(ct) ?? Task.CompletedTask;

@@ -39,14 +39,32 @@ public sealed class UpdateService
         }
         catch (Exception)
         {
-            LastFailure = LocalizationService.Instance["launcher_update.failed"];
-            UpdateFailed?.Invoke(LastFailure);
+            ReportFailure();
             return false;
         }
     }
 
-    /// <summary>Starts Velopack's updater on the downloaded release and exits; the updater restarts the launcher.</summary>
-    public void ApplyUpdatesAndRestart(UpdateInfo info) => _manager!.ApplyUpdatesAndRestart(info);
+    /// <summary>
+    /// Starts Velopack's updater on the downloaded release and exits; the updater restarts the
+    /// launcher. A failure to start it shows in the status line like a failed download.
+    /// </summary>
+    public void ApplyUpdatesAndRestart(UpdateInfo info)
+    {
+        try
+        {
+            _manager!.ApplyUpdatesAndRestart(info);
+        }
+        catch (Exception)
+        {
+            ReportFailure();
+        }
+    }
+
+    private static void ReportFailure()
+    {
+        LastFailure = LocalizationService.Instance["launcher_update.failed"];
+        UpdateFailed?.Invoke(LastFailure);
+    }
 
     private static UpdateManager? CreateDefaultManager()
     {

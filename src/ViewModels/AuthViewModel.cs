@@ -27,10 +27,7 @@ public partial class AuthViewModel : ViewModelBase
     private StoredSession? _session;
 
     public AuthViewModel()
-        : this(
-            new AuthService(new HttpClient { Timeout = TimeSpan.FromSeconds(30) }, ServerSettings.ApiRoot),
-            new CredentialStore()
-        ) { }
+        : this(new AuthService(), new CredentialStore()) { }
 
     public AuthViewModel(AuthService service, CredentialStore store)
     {

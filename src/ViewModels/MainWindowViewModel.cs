@@ -472,7 +472,7 @@ public partial class MainWindowViewModel : ViewModelBase
         switch (key)
         {
             case "options":
-                Settings.ContentVisibility = ContentVisibility.Options;
+                Settings.ShowOptionsCommand.Execute(null);
                 break;
             case "discord":
                 UrlOpener.TryOpen(CommunityUrl);
@@ -514,6 +514,7 @@ public partial class MainWindowViewModel : ViewModelBase
             OnPropertyChanged(nameof(NtpStatusText));
             // The news title converter localizes the tab key, so the key is re-read.
             OnPropertyChanged(nameof(SelectedNewsCategory));
+            OnPropertyChanged(nameof(NewsSourceLabel));
         };
 
         // Banner carousel — three slides; advances once per BannerIntervalMs.

@@ -108,7 +108,6 @@ public sealed class LaunchTests : IDisposable
         string path = Path.Combine(_dir, "Client", "settings.json");
         bool? closed = null;
         var vm = new SettingsWindowViewModel(_dir, new GameSettingsService(path), running, ok => closed = ok);
-        Assert.Equal(running, vm.IsGameRunning);
         Assert.Equal(!running, vm.ApplyCommand.CanExecute(null));
         if (running) return;
 

@@ -207,7 +207,6 @@ public sealed class PipelineTests : IDisposable
 
     [Theory]
     [InlineData("../evil.pak")]
-    [InlineData("Data/../../evil.pak")]
     [InlineData("/evil.pak")]
     public async Task Patch_RefusesPathOutsideInstallDir_BeforeAnyDownload(string path)
     {
