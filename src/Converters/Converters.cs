@@ -57,6 +57,10 @@ public static class ContentVisibilityConverter
     public static readonly IValueConverter VersionOnly = Only(ContentVisibility.Version);
     public static readonly IValueConverter OptionsOnly = Only(ContentVisibility.Options);
 
+    /// <summary>The header's name of the screen, in the chosen language.</summary>
+    public static readonly IValueConverter Title = new FuncValueConverter<ContentVisibility, string>(v =>
+        LocalizationService.Instance[v == ContentVisibility.Dashboard ? "header.dashboard" : "footer." + v.ToString().ToLowerInvariant()]);
+
     private static FuncValueConverter<ContentVisibility, bool> Only(ContentVisibility screen) => new(v => v == screen);
 }
 

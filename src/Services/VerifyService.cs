@@ -4,8 +4,8 @@ namespace GallaVan.Services;
 
 public readonly record struct VerifyProgress(long BytesChecked, long BytesTotal);
 
-/// <summary>Reason is "missing", "size" or "hash".</summary>
-public sealed record VerifyIssue(FileEntry Entry, string Reason);
+/// <summary>A file of the files.json that is missing or differs in size or hash.</summary>
+public sealed record VerifyIssue(FileEntry Entry);
 
 public sealed record VerifyResult(int FilesChecked, IReadOnlyList<VerifyIssue> Issues)
 {
@@ -36,12 +36,10 @@ public sealed class VerifyService
         foreach (var entry in manifest.Files)
         {
             // Keys of the scan are paths found inside installDir, so combining them cannot leave the folder.
-            if (!scan.Hashes.TryGetValue(entry.Path, out var hash))
-                issues.Add(new VerifyIssue(entry, "missing"));
-            else if (new FileInfo(Path.Combine(installDir, entry.Path)).Length != entry.Size)
-                issues.Add(new VerifyIssue(entry, "size"));
-            else if (!hash.Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
-                issues.Add(new VerifyIssue(entry, "hash"));
+            if (!scan.Hashes.TryGetValue(entry.Path, out var hash)
+                || new FileInfo(Path.Combine(installDir, entry.Path)).Length != entry.Size
+                || !hash.Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
+                issues.Add(new VerifyIssue(entry));
         }
 
         return new VerifyResult(manifest.Files.Count, issues);

@@ -181,7 +181,6 @@ public partial class AuthViewModel : ViewModelBase
         {
             ["OBBETEC_LAUNCH_TICKET"] = t.Ticket,
             ["OBBETEC_ACCOUNT_ID"] = t.AccountId,
-            ["OBBETEC_API_ROOT"] = ServerSettings.ApiRoot,
         };
     }
 

@@ -454,7 +454,12 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>Localized name of the selected region.</summary>
     public string CurrentServerStatus => Regions.ElementAtOrDefault(SelectedRegionIndex)?.LocalizedDisplayName ?? string.Empty;
 
-    public bool CurrentServerOnline => Regions.ElementAtOrDefault(SelectedRegionIndex)?.IsAvailable == true;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CurrentServerOnline))]
+    private bool _platformAnswered;
+
+    /// <summary>The region is open and the platform answered the latest-build check.</summary>
+    public bool CurrentServerOnline => PlatformAnswered && Regions.ElementAtOrDefault(SelectedRegionIndex)?.IsAvailable == true;
 
     /// <summary>The short latest-build line of the left rail; "no build" while the manifest is missing.</summary>
     public string NtpStatusText =>
@@ -1118,6 +1123,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // still drives State below.
             LatestManifest = await _manifestService.FetchLatestAsync();
             LatestVersion = LatestManifest.Version;
+            PlatformAnswered = true;
         }
         catch (ManifestSignatureException)
         {
@@ -1131,6 +1137,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // and expose Retry so the player can recover from a transient
             // outage without restarting the launcher.
             LogTechnicalError("manifest", ex);
+            PlatformAnswered = false;
             StatusLine = Loc["status.no_build_published"];
             offerRetry = true;
         }

@@ -50,7 +50,7 @@ namespace GallaVan.Views
                     Child = badgeText,
                 };
                 badge.Classes.Add("badge");
-                // The update and event classes toggle as Kind matches; if neither matches, only
+                // The update and event classes toggle as BadgeKind matches; if neither matches, only
                 // the base badge class applies.
                 badge.BindClass("update", new Binding("BadgeKind") { Converter = StringEquals.Update }, null);
                 badge.BindClass("event", new Binding("BadgeKind") { Converter = StringEquals.Event }, null);

@@ -14,7 +14,7 @@ sealed record Release(string Version, byte[] Latest, byte[] LatestSig, byte[] Fi
 {
     public const string Channel = "pre-alpha";
 
-    // Stand-in signing key; the launcher holds the matching public key (see notes/contract.md).
+    // Stand-in signing key; the launcher holds the matching public key (src/Services/ManifestSignature.cs).
     const string PrivateKeyPem = """
         -----BEGIN PRIVATE KEY-----
         MIGHAgEAMBMGByqGSM49AgEGCCqGSM49AwEHBG0wawIBAQQgrynI1XBJL7iVngDG

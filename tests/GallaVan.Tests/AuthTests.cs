@@ -160,7 +160,6 @@ public class AuthTests
         Assert.Equal(revoked ? new[] { true, false } : new[] { true }, changes);
         Assert.Equal(revoked ? null : "tk-9", env?["OBBETEC_LAUNCH_TICKET"]);
         Assert.Equal(revoked ? null : "acc-1", env?["OBBETEC_ACCOUNT_ID"]);
-        Assert.Equal(revoked ? null : ServerSettings.ApiRoot, env?["OBBETEC_API_ROOT"]);
     }
 
     // DPAPI exists only on Windows; elsewhere nothing is remembered, so restore must not call out.

@@ -13,7 +13,7 @@ namespace GallaVan.Tests;
 
 public sealed class PipelineTests : IDisposable
 {
-    // The stand-in server's signing key (notes/contract.md); the launcher holds only the public half.
+    // The stand-in server's signing key (stubs/GamePlatform/Releases.cs); the launcher holds only the public half.
     const string PrivateKeyPem = """
         -----BEGIN PRIVATE KEY-----
         MIGHAgEAMBMGByqGSM49AgEGCCqGSM49AwEHBG0wawIBAQQgrynI1XBJL7iVngDG
@@ -115,7 +115,7 @@ public sealed class PipelineTests : IDisposable
         var verifier = new VerifyService();
         var result = await verifier.VerifyAsync(Client, manifest, null, PauseToken.None, default);
         Assert.Equal(4, result.FilesChecked);
-        Assert.Equal(["gone.pak missing", "hash.pak hash", "size.pak size"], result.Issues.Select(i => $"{i.Entry.Path} {i.Reason}").Order());
+        Assert.Equal(["gone.pak", "hash.pak", "size.pak"], result.Issues.Select(i => i.Entry.Path).Order());
         Assert.Equal(3, await Patcher.RepairAsync(BaseUrl, manifest, Client, [.. result.Issues.Select(i => i.Entry)], null, PauseToken.None, default));
         Assert.True((await verifier.VerifyAsync(Client, manifest, null, PauseToken.None, default)).IsHealthy);
     }

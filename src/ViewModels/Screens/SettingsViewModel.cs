@@ -19,8 +19,12 @@ public partial class SettingsViewModel : ViewModelBase
 {
     public SettingsViewModel()
     {
-        // The detail label is localized in its converter, so it is re-read on a language switch.
-        LocalizationService.Instance.PropertyChanged += (_, _) => OnPropertyChanged(nameof(IsFullDashboard));
+        // The detail label and the screen name are localized in their converters, so they are re-read on a language switch.
+        LocalizationService.Instance.PropertyChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(IsFullDashboard));
+            OnPropertyChanged(nameof(ContentVisibility));
+        };
     }
 
     [ObservableProperty]
