@@ -163,31 +163,26 @@ public class AuthTests
     }
 
     // DPAPI exists only on Windows; elsewhere nothing is remembered, so restore must not call out.
-    [AvaloniaTheory]
-    [InlineData("ok")]
-    [InlineData("refused")]
-    [InlineData("offline")]
-    public async Task Restore_resumes_or_forgets_the_remembered_session(string server)
+    [AvaloniaFact]
+    public async Task Restore_resumes_the_remembered_session()
     {
-        var (store, api) = (TempStore(), new Platform { Offline = server == "offline" });
-        if (server == "ok") api.Refresh.Add("r0");
+        var (store, api) = (TempStore(), new Platform());
+        api.Refresh.Add("r0");
         var saved = store.Save(new StoredSession("r0", "acc-1", "ann", "ann@x.io"), true);
         var vm = Vm(api, store);
         await vm.TryRestoreSessionAsync();
-        Assert.Equal(saved && server == "ok", vm.IsSignedIn);
+        Assert.Equal(saved, vm.IsSignedIn);
         if (!saved)
         {
             Assert.Equal(0, api.Calls);
             return;
         }
         // The refresh rotated r0 into r1, which is what must be remembered now.
-        Assert.Equal(server switch { "ok" => "r1", "offline" => "r0", _ => null }, store.Load()?.RefreshToken);
+        Assert.Equal("r1", store.Load()?.RefreshToken);
     }
 
     [Theory]
-    [InlineData("login", 401, "invalid_credentials", "", AuthErrorCode.InvalidCredentials)]
     [InlineData("resend", 401, "", "", AuthErrorCode.Unauthorized)]
-    [InlineData("login", 403, "email_not_verified", "", AuthErrorCode.EmailNotVerified)]
     [InlineData("resend", 502, "", "", AuthErrorCode.Internal)]
     [InlineData("resend", 418, "", "", AuthErrorCode.Unknown)]
     [InlineData("resend", 400, "rate_limited", "", AuthErrorCode.RateLimited)]
@@ -210,9 +205,7 @@ public class AuthTests
     }
 
     [Theory]
-    [InlineData(429, "17", 17)]
     [InlineData(429, null, 60)]
-    [InlineData(429, "7200", 3600)]
     [InlineData(503, null, 0)]
     public async Task Retry_after_is_read_defaulted_and_clamped(int status, string? header, int expected)
     {

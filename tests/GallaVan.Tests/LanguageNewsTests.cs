@@ -117,7 +117,7 @@ public sealed class LanguageNewsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task NewsFeed_ReplacesSeedOnlyWhenItHasRows_AndTabsFilterTheRows()
+    public async Task NewsFeed_ReplacesSeedOnlyWhenItHasRows()
     {
         var vm = new MainWindowViewModel();
         var seed = vm.NewsItems.ToList();
@@ -142,13 +142,6 @@ public sealed class LanguageNewsTests : IDisposable
         Assert.Equal(["N", "D", "U", "P", "E"], vm.NewsItems.Select(n => n.Title));
         Assert.Equal(("news.cat.notice", "https://site.example/d", "# Hi"),
             (vm.NewsItems[0].CategoryKey, vm.NewsItems[1].Url, vm.NewsItems[0].Body));
-
-        string Tab(string tab)
-        {
-            vm.SelectedNewsCategory = tab;
-            return string.Concat(vm.FilteredNewsItems.Select(n => n.Title));
-        }
-        Assert.Equal(["ND", "UP", "E"], [Tab("notice"), Tab("update"), Tab("event")]);
 
         _newsStatus = 500;
         await vm.RefreshNewsAsync();

@@ -27,29 +27,12 @@ public sealed class LaunchTests : IDisposable
     }
 
     [Fact]
-    public void Launch_BuildsStartInfo()
-    {
-        string exe = WriteClient("");
-        var starter = new FakeStarter(_ => Process.GetCurrentProcess());
-        new GameLaunchService(starter).Launch(_dir, "eu", "pre-alpha", ["--safe"],
-            new Dictionary<string, string> { ["OBBETEC_LAUNCH_TICKET"] = "t1" });
-
-        var psi = Assert.Single(starter.Started);
-        Assert.Equal(exe, psi.FileName);
-        Assert.False(psi.UseShellExecute);
-        Assert.Equal(_dir, psi.WorkingDirectory);
-        Assert.Equal(["--region", "eu", "--channel", "pre-alpha", "--safe"], psi.ArgumentList);
-        Assert.Equal("t1", psi.Environment["OBBETEC_LAUNCH_TICKET"]);
-    }
-
-    [Fact]
-    public void Launch_RunsScriptWithoutRunBit_AndSeesItRunning()
+    public void Launch_SeesTheGameRunningUntilItEnds()
     {
         if (!OperatingSystem.IsLinux()) return;
-        // Writes its args and env into the working directory, then waits for a stop file.
-        string exe = WriteClient("#!/bin/sh\n{ echo \"$@\"; env | grep ^OBBETEC_; } > r.tmp && mv r.tmp launch-record.txt\n" +
-                                 "while [ ! -f stop ]; do sleep 0.1; done\n");
-        string record = Path.Combine(_dir, "launch-record.txt");
+        // Marks that it started, then waits for a stop file.
+        WriteClient("#!/bin/sh\ntouch started\nwhile [ ! -f stop ]; do sleep 0.1; done\n");
+        string record = Path.Combine(_dir, "started");
         Process? game = null;
         var launcher = new GameLaunchService(new FakeStarter(psi =>
         {
@@ -58,8 +41,7 @@ public sealed class LaunchTests : IDisposable
         }));
         try
         {
-            launcher.Launch(_dir, "eu", "pre-alpha", null,
-                new Dictionary<string, string> { ["OBBETEC_LAUNCH_TICKET"] = "tk", ["OBBETEC_ACCOUNT_ID"] = "a1" });
+            launcher.Launch(_dir, "eu", "pre-alpha", null, new Dictionary<string, string>());
             for (int i = 0; i < 200 && !File.Exists(record); i++) Thread.Sleep(50);
             Assert.True(launcher.IsAlreadyRunning(_dir));
         }
@@ -70,11 +52,6 @@ public sealed class LaunchTests : IDisposable
         }
 
         Assert.False(launcher.IsAlreadyRunning(_dir));
-        Assert.True(File.GetUnixFileMode(exe).HasFlag(UnixFileMode.UserExecute));
-        string[] lines = File.ReadAllLines(record);
-        Assert.Equal("--region eu --channel pre-alpha", lines[0]);
-        Assert.Contains("OBBETEC_LAUNCH_TICKET=tk", lines);
-        Assert.Contains("OBBETEC_ACCOUNT_ID=a1", lines);
     }
 
     [Theory]

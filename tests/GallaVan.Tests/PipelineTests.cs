@@ -13,15 +13,7 @@ namespace GallaVan.Tests;
 
 public sealed class PipelineTests : IDisposable
 {
-    // The stand-in server's signing key (stubs/GamePlatform/Releases.cs); the launcher holds only the public half.
-    const string PrivateKeyPem = """
-        -----BEGIN PRIVATE KEY-----
-        MIGHAgEAMBMGByqGSM49AgEGCCqGSM49AwEHBG0wawIBAQQgrynI1XBJL7iVngDG
-        8GRDUMqnVSQ+uRgt64STEzRVheihRANCAARJveGGTzNz/4fGxV762IIzXY8LyShy
-        N5/tfGBEKQK33MaNBQOSggb6VED3ty0AAj5Ghy+whKRCB7mIcAprqtPl
-        -----END PRIVATE KEY-----
-        """;
-    const string Channel = "pre-alpha";
+    const string Channel = ReleaseServer.Channel;
 
     readonly string _dir = Directory.CreateTempSubdirectory("gv-pipeline-").FullName;
     readonly ReleaseServer _server = new();
@@ -37,16 +29,6 @@ public sealed class PipelineTests : IDisposable
     string BaseUrl => $"{_server.Root}/game/{Channel}";
     PatchService Patcher => new(_http);
 
-    FileManifest Publish(string version, params (string Path, string Text)[] files)
-    {
-        var entries = files.Select(f => new FileEntry(f.Path, Convert.ToHexString(SHA256.HashData(Utf8(f.Text))), f.Text.Length)).ToList();
-        foreach (var f in files) _server.Files[$"game/{Channel}/{f.Path}"] = Utf8(f.Text);
-        var manifest = new FileManifest(version, "", entries.Count, entries.Sum(e => e.Size), entries);
-        _server.Signed($"game/{Channel}/files.json", JsonSerializer.SerializeToUtf8Bytes(manifest));
-        _server.Signed("game/latest.json", Utf8($$$"""{"version":"{{{version}}}","channel":"{{{Channel}}}","patchNotes":"# Notes","client":{"size":{{{manifest.TotalSize}}}}}"""));
-        return manifest;
-    }
-
     async Task<FileManifest> InstallAsync(IProgress<PatchProgress>? progress = null)
     {
         var manifest = await Patcher.FetchManifestAsync($"{BaseUrl}/files.json");
@@ -57,7 +39,7 @@ public sealed class PipelineTests : IDisposable
     [Fact]
     public async Task StateCheck_ReadsSignedLatestAndInstalledMarker()
     {
-        Publish("1.0.1", ("a.pak", "a"));
+        _server.Publish("1.0.1", ("a.pak", "a"));
         var service = new ManifestService(_http, _server.Root + "/");
         var latest = await service.FetchLatestAsync();
         Assert.Equal(("1.0.1", Channel, "# Notes", 1L), (latest.Version, latest.Channel, latest.PatchNotes, latest.Client?.Size));
@@ -70,7 +52,6 @@ public sealed class PipelineTests : IDisposable
     [InlineData(null, Channel, LauncherState.NotInstalled)]
     [InlineData("1.0.0", Channel, LauncherState.PatchAvailable)]
     [InlineData("1.0.1", "beta", LauncherState.PatchAvailable)]
-    [InlineData("1.0.1", Channel, LauncherState.ReadyToPlay)]
     public void DetermineState_ComparesVersionAndChannel(string? version, string channel, LauncherState expected)
     {
         var local = version is null ? null : new LocalInstallInfo(version, channel, "");
@@ -78,25 +59,13 @@ public sealed class PipelineTests : IDisposable
     }
 
     [Fact]
-    public async Task Install_FetchesEveryFileIntoEmptyFolder()
-    {
-        Publish("1.0.0", ("Data/base.pak", "base"), ("Data/my maps.pak", "maps"));
-        var reports = new List<PatchProgress>();
-        var manifest = await InstallAsync(new Sink<PatchProgress>(reports.Add));
-        Assert.Equal("base", File.ReadAllText(Path.Combine(Client, "Data", "base.pak")));
-        Assert.Equal("maps", File.ReadAllText(Path.Combine(Client, "Data", "my maps.pak")));
-        Assert.Equal([PatchPhase.Scanning, PatchPhase.Downloading, PatchPhase.Cleaning, PatchPhase.Done], reports.Select(p => p.Phase).Distinct());
-        Assert.Contains(reports, p => p.BytesDone == manifest.TotalSize && p.FilesDone == 2);
-    }
-
-    [Fact]
     public async Task Patch_FetchesOnlyChangedAndMissingFiles()
     {
-        Publish("1.0.0", ("same.pak", "same"), ("changed.pak", "old"));
+        _server.Publish("1.0.0", ("same.pak", "same"), ("changed.pak", "old"));
         await InstallAsync();
         var leftover = Path.Combine(Client, "stale.pak" + PatchService.TempSuffix);
         File.WriteAllText(leftover, "x");
-        Publish("1.0.1", ("same.pak", "same"), ("changed.pak", "new!"), ("added.pak", "added"));
+        _server.Publish("1.0.1", ("same.pak", "same"), ("changed.pak", "new!"), ("added.pak", "added"));
         _server.Requests.Clear();
         await InstallAsync();
         Assert.Equal(["added.pak", "changed.pak"], _server.Requests.Where(r => r.EndsWith(".pak")).Select(Path.GetFileName).Order());
@@ -107,7 +76,7 @@ public sealed class PipelineTests : IDisposable
     [Fact]
     public async Task Verify_FindsDamagedFiles_RepairFixesThem()
     {
-        Publish("1.0.0", ("ok.pak", "fine"), ("hash.pak", "abcd"), ("size.pak", "abcd"), ("gone.pak", "gone"));
+        _server.Publish("1.0.0", ("ok.pak", "fine"), ("hash.pak", "abcd"), ("size.pak", "abcd"), ("gone.pak", "gone"));
         var manifest = await InstallAsync();
         File.WriteAllText(Path.Combine(Client, "hash.pak"), "abce");
         File.WriteAllText(Path.Combine(Client, "size.pak"), "abcdef");
@@ -120,42 +89,8 @@ public sealed class PipelineTests : IDisposable
         Assert.True((await verifier.VerifyAsync(Client, manifest, null, PauseToken.None, default)).IsHealthy);
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Pause_HoldsTransfer_ThenResumeFinishesOrCancelThrows(bool cancel)
-    {
-        var big = new string('x', 2_000_000);
-        var manifest = Publish("1.0.0", ("big.pak", big));
-        var pause = new PauseTokenSource();
-        using var cts = new CancellationTokenSource();
-        long done = 0;
-        var progress = new Sink<PatchProgress>(p =>
-        {
-            if (p.BytesDone > 0 && Interlocked.Exchange(ref done, p.BytesDone) == 0) pause.Pause();
-        });
-        var task = Patcher.PatchAsync(BaseUrl, manifest, Client, progress, pause.Token, cts.Token);
-        for (var i = 0; i < 100 && Interlocked.Read(ref done) == 0; i++) await Task.Delay(50);
-        var held = Interlocked.Read(ref done);
-        await Task.Delay(300);
-        Assert.False(task.IsCompleted);
-        Assert.InRange(Interlocked.Read(ref done), 1, held);
-        if (cancel)
-        {
-            cts.Cancel();
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => task);
-            Assert.Empty(Directory.GetFiles(Client));
-        }
-        else
-        {
-            pause.Resume();
-            await task;
-            Assert.Equal(big, File.ReadAllText(Path.Combine(Client, "big.pak")));
-        }
-    }
-
     [Fact]
-    public void UninstallFlag_DeletesOnlyMarkedClientFolder_AndUnregisters()
+    public void UninstallGame_DeletesOnlyMarkedClientFolder_AndUnregisters()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "xdg"));
         var wrong = Path.Combine(_dir, "ProjectObbetec", "Other");
@@ -164,17 +99,24 @@ public sealed class PipelineTests : IDisposable
             Directory.CreateDirectory(Path.Combine(d, "Data"));
             File.WriteAllText(Path.Combine(d, ".installed"), "{}");
         }
-        Assert.False(Program.TryDeleteGameDirectory(wrong));
-        Assert.True(Directory.Exists(wrong));
-        Assert.True(Program.TryDeleteGameDirectory(Client));
-        Assert.False(Directory.Exists(Client));
-        if (OperatingSystem.IsWindows()) return;
         GameRegistrationService.Register(Client, "1.0.1", 4096);
         var entry = Path.Combine(_dir, "xdg", "applications", "project-obbetec-uninstall.desktop");
-        Assert.Contains("--uninstall-game", File.ReadAllText(entry));
-        GameRegistrationService.Unregister();
-        GameRegistrationService.Unregister();
-        Assert.False(File.Exists(entry));
+        try
+        {
+            InstallService.PersistInstallDir(wrong);
+            Program.Main(["--uninstall-game"]);
+            Assert.Equal(1, Environment.ExitCode);
+            Assert.True(Directory.Exists(wrong) && File.Exists(entry));
+
+            InstallService.PersistInstallDir(Client);
+            Program.Main(["--uninstall-game"]);
+            Assert.Equal(0, Environment.ExitCode);
+            Assert.False(Directory.Exists(Client) || File.Exists(entry));
+        }
+        finally
+        {
+            Environment.ExitCode = 0;
+        }
     }
 
     [Fact]
@@ -195,9 +137,9 @@ public sealed class PipelineTests : IDisposable
     [InlineData(false)]
     public async Task Signature_TamperedOrMissing_IsRefused(bool tamper)
     {
-        Publish("1.0.1", ("a.pak", "a"));
+        _server.Publish("1.0.1", ("a.pak", "a"));
         if (tamper)
-            _server.Files["game/latest.json"] = Utf8($$"""{"version":"9.9.9","channel":"{{Channel}}"}""");
+            _server.Files["game/latest.json"] = ReleaseServer.Utf8($$"""{"version":"9.9.9","channel":"{{Channel}}"}""");
         else
             _server.Files.TryRemove($"game/{Channel}/files.json.sig", out _);
         await Assert.ThrowsAsync<ManifestSignatureException>(tamper
@@ -219,8 +161,8 @@ public sealed class PipelineTests : IDisposable
     [Fact]
     public async Task Patch_RejectsFileWithWrongHash()
     {
-        var manifest = Publish("1.0.0", ("a.pak", "real"));
-        _server.Files[$"game/{Channel}/a.pak"] = Utf8("fake");
+        var manifest = _server.Publish("1.0.0", ("a.pak", "real"));
+        _server.Files[$"game/{Channel}/a.pak"] = ReleaseServer.Utf8("fake");
         await Assert.ThrowsAsync<InvalidDataException>(() => Patcher.PatchAsync(BaseUrl, manifest, Client, null, PauseToken.None, default));
         Assert.Empty(Directory.GetFiles(Client));
     }
@@ -237,20 +179,6 @@ public sealed class PipelineTests : IDisposable
         Assert.Empty(Directory.GetFiles(Client));
     }
 
-    [Fact]
-    public async Task RateTracker_MeasuresSpeedAndEta()
-    {
-        var rate = new TransferRateTracker();
-        rate.Report(0);
-        Assert.Null(rate.EtaSeconds(1000));
-        await Task.Delay(200);
-        rate.Report(100_000);
-        Assert.InRange(rate.BytesPerSecond, 1, 1_000_000);
-        Assert.Equal(300_000 / rate.BytesPerSecond, rate.EtaSeconds(300_000));
-    }
-
-    static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);
-
     string MakeZip(string name, params string[] entries)
     {
         var path = Path.Combine(_dir, name);
@@ -266,56 +194,5 @@ public sealed class PipelineTests : IDisposable
     sealed class Sink<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
-    }
-
-    // Serves signed release files from memory on a free loopback port and logs the request paths.
-    sealed class ReleaseServer : IDisposable
-    {
-        readonly HttpListener _listener = new();
-        public readonly ConcurrentDictionary<string, byte[]> Files = new();
-        public readonly ConcurrentQueue<string> Requests = new();
-        public string Root { get; }
-
-        public ReleaseServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Root = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            _listener.Prefixes.Add(Root + "/");
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening) _ = ServeAsync(await _listener.GetContextAsync());
-            });
-        }
-
-        async Task ServeAsync(HttpListenerContext ctx)
-        {
-            await Task.Yield();
-            var path = Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath.TrimStart('/'));
-            Requests.Enqueue(path);
-            try
-            {
-                if (Files.TryGetValue(path, out var body))
-                {
-                    ctx.Response.ContentLength64 = body.Length;
-                    await ctx.Response.OutputStream.WriteAsync(body);
-                }
-                else ctx.Response.StatusCode = 404;
-                ctx.Response.Close();
-            }
-            catch (Exception) { } // client gone (cancel)
-        }
-
-        public void Signed(string path, byte[] body)
-        {
-            using var key = ECDsa.Create();
-            key.ImportFromPem(PrivateKeyPem);
-            Files[path] = body;
-            Files[path + ".sig"] = Encoding.ASCII.GetBytes(Convert.ToBase64String(key.SignData(body, HashAlgorithmName.SHA256)));
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }

@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using GallaVan.Services;
+using GallaVan.ViewModels;
 using Velopack;
 using Velopack.Locators;
 using Velopack.Sources;
@@ -39,30 +41,42 @@ public sealed class UpdateTests : IDisposable
     }
 
     // Velopack's test locator stands in for a launcher 1.0.0 installed on the "test" channel.
-    private UpdateService Service(bool steamMode = false) => new(steamMode, new UpdateManager(
+    private UpdateService Service() => new(false, new UpdateManager(
         new SimpleFileSource(new DirectoryInfo(Feed)), null,
         new TestVelopackLocator("GallaVan", "1.0.0", Packages, null, null, null, "test")));
 
-    [Fact]
-    public async Task FindsAndDownloadsNewerRelease()
+    [AvaloniaFact]
+    public async Task Window_OffersAndDownloadsNewerRelease_UnlessInSteamMode()
     {
-        var service = Service();
-        var info = await service.CheckForUpdatesAsync();
-        Assert.Equal("2.0.0", info!.TargetFullRelease.Version.ToString());
+        VelopackApp.Build().SetArgs([]).SetAutoApplyOnStartup(false)
+            .SetLocator(new TestVelopackLocator("GallaVan", "1.0.0", Packages, null, null, null, "test")).Run();
+        using var server = new ReleaseServer();
+        foreach (var file in Directory.GetFiles(Feed)) server.Files["launcher/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+        Environment.SetEnvironmentVariable("GALLAVAN_RELEASES_ROOT", server.Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+        try
+        {
+            var vm = new MainWindowViewModel();
+            for (var i = 0; i < 250 && !vm.IsLauncherUpdateAvailable; i++) await Task.Delay(20);
+            Assert.Equal((true, "2.0.0"), (vm.IsLauncherUpdateAvailable, vm.LauncherUpdateVersion));
 
-        var progress = new Recorder();
-        Assert.True(await service.DownloadUpdatesAsync(info, progress));
-        Assert.Equal(100, progress.Values.Last());
-        Assert.True(File.Exists(Path.Combine(Packages, Package)));
-    }
+            await vm.ApplyLauncherUpdateCommand.ExecuteAsync(null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal((false, 100), (vm.IsLauncherUpdateDownloading, vm.LauncherUpdateDownloadProgress));
+            Assert.True(File.Exists(Path.Combine(Packages, Package)));
 
-    [Fact]
-    public void DisabledInSteamModeOrWhenNotInstalled()
-    {
-        Assert.False(Service().IsDisabled);
-        Assert.True(Service(steamMode: true).IsDisabled);
-        // VelopackApp never ran in the test host, so the default feed's manager has no install.
-        Assert.True(new UpdateService(false, null).IsDisabled);
+            // The next launcher runs in steam mode.
+            Program.Main(["--steam-mode", "--uninstall-game"]);
+            var steam = new MainWindowViewModel();
+            await steam.CheckForLauncherUpdateAsync();
+            Assert.False(steam.IsLauncherUpdateAvailable);
+        }
+        finally
+        {
+            Program.Main(["--uninstall-game"]);
+            Environment.ExitCode = 0;
+            Environment.SetEnvironmentVariable("GALLAVAN_RELEASES_ROOT", "http://127.0.0.1:9");
+        }
     }
 
     // AvaloniaFact: the failure text comes from LocalizationService, which reads the app's assets.
