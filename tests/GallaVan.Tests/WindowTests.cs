@@ -41,10 +41,10 @@ public sealed class WindowTests : IDisposable
     }
 
     /// <summary>
-    /// The window against the tests' own platform, after its first latest-build check; the folder
+    /// The window against the tests' own platform, signed in after its first latest-build check; the folder
     /// picker answers with the next folder in _picked.
     /// </summary>
-    private async Task<(MainWindow Window, MainWindowViewModel Vm)> OpenOnPlatformAsync(bool signIn = true)
+    private async Task<(MainWindow Window, MainWindowViewModel Vm)> OpenOnPlatformAsync()
     {
         Environment.SetEnvironmentVariable("GALLAVAN_API_ROOT", _server.Root);
         Environment.SetEnvironmentVariable("GALLAVAN_RELEASES_ROOT", _server.Root);
@@ -52,7 +52,7 @@ public sealed class WindowTests : IDisposable
         vm.PickInstallFolderAsync = _ => Task.FromResult<string?>(_picked.Dequeue());
         await Until(() => vm.PlatformAnswered || vm.HasError);
         (vm.Auth.Email, vm.Auth.Password) = ("ann@x.io", "secret123");
-        if (signIn) await vm.Auth.SignInCommand.ExecuteAsync(null);
+        await vm.Auth.SignInCommand.ExecuteAsync(null);
         return (window, vm);
     }
 
