@@ -1,5 +1,6 @@
 // Stand-in for the game platform's servers (auth API, news feed, releases), not the real service.
 // Start:  dotnet run --project stubs/GamePlatform -- --urls http://127.0.0.1:5080 [--build 1.0.0] [--builds <dir>]
+//         [--launcher-feed <dir>]  (a `vpk pack` output folder, served at /launcher/{file})
 // Accounts live in memory only; verification links are printed to this console.
 
 using System.Collections.Concurrent;
@@ -13,6 +14,7 @@ var app = WebApplication.CreateBuilder(args).Build();
 var projectDir = FindProjectDir(app.Environment.ContentRootPath);
 var buildsDir = Path.GetFullPath(app.Configuration["builds"] ?? Path.Combine(projectDir, "builds"));
 var newsFile = Path.Combine(projectDir, "news.json");
+var launcherFeed = app.Configuration["launcher-feed"] is { } feed ? Path.GetFullPath(feed) : null;
 var release = Release.Load(buildsDir, app.Configuration["build"]);
 Console.WriteLine($"Serving build {release.Version} ({release.Paths.Count} files) on channel {Release.Channel} from {buildsDir}");
 
@@ -135,6 +137,12 @@ app.MapGet("/game/{channel}/files.json.sig", (string channel) =>
 app.MapGet("/game/{channel}/{**path}", (string channel, string? path) =>
     channel == Release.Channel && path is not null && release.Paths.TryGetValue(path, out var full)
         ? Results.File(full, "application/octet-stream")
+        : NotFound());
+
+// ---- Launcher feed: the files of the --launcher-feed folder, by bare file name ----
+app.MapGet("/launcher/{file}", (string file) =>
+    launcherFeed is not null && Path.GetFileName(file) == file && File.Exists(Path.Combine(launcherFeed, file))
+        ? Results.File(Path.Combine(launcherFeed, file), "application/octet-stream")
         : NotFound());
 
 app.Run();
