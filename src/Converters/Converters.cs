@@ -39,15 +39,10 @@ public static class LocaleTooltipConverter
     public static readonly IValueConverter Instance = new FuncValueConverter<AppLanguage?, string?>(l => l?.Name);
 }
 
-/// <summary>A <see cref="Color"/> or a colour string ("#4CC38A", "Red") to a solid brush.</summary>
+/// <summary>A <see cref="Color"/> to a solid brush.</summary>
 public static class ColorConverter
 {
-    public static readonly IValueConverter Instance = new FuncValueConverter<object?, IBrush?>(value => value switch
-    {
-        Color c => new SolidColorBrush(c),
-        string s when Color.TryParse(s, out var c) => new SolidColorBrush(c),
-        _ => null,
-    });
+    public static readonly IValueConverter Instance = new FuncValueConverter<Color, IBrush>(c => new SolidColorBrush(c));
 }
 
 /// <summary>True only for the one screen each instance names.</summary>

@@ -100,9 +100,7 @@ public static class PatchNotesMarkdown
                     var label = text[(i + 1)..mid];
                     var url = text[(mid + 2)..end].Trim();
                     // Only web links stay clickable; any other target keeps just its label as text.
-                    var isWeb = Uri.TryCreate(url, UriKind.Absolute, out var uri)
-                                && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
-                    inlines.Add(new MarkdownInline(label, false, isWeb ? url : null));
+                    inlines.Add(new MarkdownInline(label, false, UrlOpener.IsWebUrl(url, out _) ? url : null));
                     i = end + 1;
                     continue;
                 }

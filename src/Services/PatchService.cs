@@ -15,7 +15,7 @@ public sealed class PatchService
     public const string TempSuffix = ".gvpart";
 
     private readonly HttpClient _http;
-    private readonly InstallService _installService = new();
+    private readonly VerifyService _verifyService = new();
 
     public PatchService() : this(new HttpClient())
     {
@@ -39,10 +39,8 @@ public sealed class PatchService
         CancellationToken ct)
     {
         progress?.Report(new PatchProgress(PatchPhase.Scanning, 0, 0, 0, 0, 0));
-        var scan = await _installService.ScanFilesAsync(installDir, null, ct).ConfigureAwait(false);
-        var needed = manifest.Files
-            .Where(f => !scan.Hashes.TryGetValue(f.Path, out var hash) || !hash.Equals(f.Sha256, StringComparison.OrdinalIgnoreCase))
-            .ToList();
+        var check = await _verifyService.VerifyAsync(installDir, manifest, null, pause, ct).ConfigureAwait(false);
+        var needed = check.Issues.Select(i => i.Entry).ToList();
 
         await FetchFilesAsync(baseUrl, needed, installDir, progress, pause, ct).ConfigureAwait(false);
 
