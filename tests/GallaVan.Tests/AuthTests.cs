@@ -19,7 +19,7 @@ public class AuthTests
     // Answers as the contract's auth API does; one account ann@x.io / secret123.
     private sealed class Platform
     {
-        public bool Verified = true, Offline, Lapsed;
+        public bool Verified = true, Lapsed;
         public string? RetryAfter;
         public readonly HashSet<string> Refresh = new();
         public int Calls;
@@ -28,7 +28,6 @@ public class AuthTests
         public async Task<HttpResponseMessage> Respond(HttpRequestMessage req)
         {
             Calls++;
-            if (Offline) throw new HttpRequestException("offline");
             var body = JsonDocument.Parse(req.Content == null ? "{}" : await req.Content.ReadAsStringAsync()).RootElement;
             string S(string n) => body.TryGetProperty(n, out var v) ? v.ToString() : "";
             var bearer = req.Headers.Authorization?.Parameter == _access;
@@ -51,8 +50,6 @@ public class AuthTests
                     return Json(200, """{"id":"acc-1","email":"ann@x.io","username":"ann","email_verified":true}""");
                 case "auth/launch-ticket" when bearer:
                     return Json(200, """{"ticket":"tk-9","account_id":"acc-1","expires_at":"2030-01-01T00:00:00Z"}""");
-                case "auth/register" when !DateOnly.TryParseExact(S("birth_date"), "yyyy-MM-dd", out _):
-                    return Err(400, "bad_request", "invalid birth date");
                 case "auth/register":
                     return Json(201, """{"account_id":"acc-2","email":"bo@x.io","username":"bo","verification_required":true}""");
                 case "auth/resend-verify" when RetryAfter != null:

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
@@ -18,34 +15,14 @@ namespace GallaVan.Tests;
 public sealed class LanguageNewsTests : IDisposable
 {
     private static readonly string[] Codes = ["en", "tr", "fr", "de", "es", "pt-BR", "pl", "ru"];
-    private readonly HttpListener _listener = new();
+    private readonly ReleaseServer _server = new();
     private readonly Dictionary<string, string?> _savedEnv = new();
-    private volatile int _newsStatus = 500, _newsRequests;
-    private volatile string _newsBody = "";
 
     public LanguageNewsTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var root = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        _listener.Prefixes.Add(root + "/");
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                var ctx = await _listener.GetContextAsync();
-                var isNews = ctx.Request.Url!.AbsolutePath == "/api/v1/news";
-                ctx.Response.StatusCode = isNews ? _newsStatus : 404;
-                if (isNews && _newsStatus == 200) ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(_newsBody));
-                if (isNews) _newsRequests++;
-                ctx.Response.Close();
-            }
-        });
         SetEnv("XDG_DATA_HOME", Directory.CreateTempSubdirectory("gv-lang-").FullName);
-        SetEnv("GALLAVAN_API_ROOT", root);
-        SetEnv("GALLAVAN_RELEASES_ROOT", root);
+        SetEnv("GALLAVAN_API_ROOT", _server.Root);
+        SetEnv("GALLAVAN_RELEASES_ROOT", _server.Root);
     }
 
     private void SetEnv(string name, string value)
@@ -58,7 +35,7 @@ public sealed class LanguageNewsTests : IDisposable
     {
         LocalizationService.Instance.ChangeLanguage("en");
         foreach (var (name, value) in _savedEnv) Environment.SetEnvironmentVariable(name, value);
-        _listener.Close();
+        _server.Dispose();
     }
 
     private static Dictionary<string, string> Language(string code)
@@ -121,29 +98,28 @@ public sealed class LanguageNewsTests : IDisposable
     {
         var vm = new MainWindowViewModel();
         var seed = vm.NewsItems.ToList();
-        // The constructor fetches once itself (answered 500); wait for it before changing the answer.
-        for (var i = 0; _newsRequests == 0 && i < 500; i++) await Task.Delay(10);
+        // The constructor fetches once itself (answered 404); wait for it before changing the answer.
+        for (var i = 0; !_server.Requests.Contains("api/v1/news") && i < 500; i++) await Task.Delay(10);
 
         await vm.RefreshNewsAsync();
         Assert.Equal(seed, vm.NewsItems);
-        _newsStatus = 200;
-        _newsBody = "[]";
+        _server.Files["api/v1/news"] = ReleaseServer.Utf8("[]");
         await vm.RefreshNewsAsync();
         Assert.Equal(seed, vm.NewsItems);
 
-        _newsBody = """
+        _server.Files["api/v1/news"] = ReleaseServer.Utf8("""
             [{"category":"notice","title":"N","date":"2026-05-01","url":null,"body":"# Hi"},
              {"category":"dev","title":"D","date":"2026-05-01","url":"https://site.example/d","body":null},
              {"category":"update","title":"U","date":"2026-05-02","url":null,"body":null},
              {"category":"patch","title":"P","date":"2026-05-03","url":null,"body":null},
              {"category":"event","title":"E","date":"2026-05-04","url":null,"body":null}]
-            """;
+            """);
         await vm.RefreshNewsAsync();
         Assert.Equal(["N", "D", "U", "P", "E"], vm.NewsItems.Select(n => n.Title));
         Assert.Equal(("news.cat.notice", "https://site.example/d", "# Hi"),
             (vm.NewsItems[0].CategoryKey, vm.NewsItems[1].Url, vm.NewsItems[0].Body));
 
-        _newsStatus = 500;
+        _server.Files.TryRemove("api/v1/news", out _);
         await vm.RefreshNewsAsync();
         Assert.Equal(5, vm.NewsItems.Count);
     }

@@ -19,12 +19,8 @@ public sealed class LaunchTests : IDisposable
         public Process? Start(ProcessStartInfo startInfo) { Started.Add(startInfo); return start(startInfo); }
     }
 
-    private string WriteClient(string body)
-    {
-        string exe = Path.Combine(_dir, OperatingSystem.IsWindows() ? "ProjectObbetec.exe" : "ProjectObbetec.sh");
-        File.WriteAllText(exe, body);
-        return exe;
-    }
+    private void WriteClient(string body) =>
+        File.WriteAllText(Path.Combine(_dir, OperatingSystem.IsWindows() ? "ProjectObbetec.exe" : "ProjectObbetec.sh"), body);
 
     [Fact]
     public void Launch_SeesTheGameRunningUntilItEnds()

@@ -23,10 +23,10 @@ public sealed class PipelineTests : IDisposable
     string BaseUrl => $"{_server.Root}/game/{Channel}";
     PatchService Patcher => new(_http);
 
-    async Task<FileManifest> InstallAsync(IProgress<PatchProgress>? progress = null)
+    async Task<FileManifest> InstallAsync()
     {
         var manifest = await Patcher.FetchManifestAsync($"{BaseUrl}/files.json");
-        await Patcher.PatchAsync(BaseUrl, manifest, Client, progress, PauseToken.None, default);
+        await Patcher.PatchAsync(BaseUrl, manifest, Client, null, PauseToken.None, default);
         return manifest;
     }
 
@@ -50,21 +50,6 @@ public sealed class PipelineTests : IDisposable
     {
         var local = version is null ? null : new LocalInstallInfo(version, channel, "");
         Assert.Equal(expected, ManifestService.DetermineState(new RemoteManifest("1.0.1", Channel, null, null), local));
-    }
-
-    [Fact]
-    public async Task Patch_FetchesOnlyChangedAndMissingFiles()
-    {
-        _server.Publish("1.0.0", ("same.pak", "same"), ("changed.pak", "old"));
-        await InstallAsync();
-        var leftover = Path.Combine(Client, "stale.pak" + PatchService.TempSuffix);
-        File.WriteAllText(leftover, "x");
-        _server.Publish("1.0.1", ("same.pak", "same"), ("changed.pak", "new!"), ("added.pak", "added"));
-        _server.Requests.Clear();
-        await InstallAsync();
-        Assert.Equal(["added.pak", "changed.pak"], _server.Requests.Where(r => r.EndsWith(".pak")).Select(Path.GetFileName).Order());
-        Assert.Equal("new!", File.ReadAllText(Path.Combine(Client, "changed.pak")));
-        Assert.False(File.Exists(leftover));
     }
 
     [Fact]

@@ -34,22 +34,16 @@ public sealed class UpdateTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private sealed class Recorder : IProgress<int>
-    {
-        public List<int> Values { get; } = [];
-        public void Report(int value) => Values.Add(value);
-    }
-
     // Velopack's test locator stands in for a launcher 1.0.0 installed on the "test" channel.
-    private UpdateService Service() => new(false, new UpdateManager(
-        new SimpleFileSource(new DirectoryInfo(Feed)), null,
-        new TestVelopackLocator("GallaVan", "1.0.0", Packages, null, null, null, "test")));
+    private TestVelopackLocator Locator => new("GallaVan", "1.0.0", Packages, null, null, null, "test");
+
+    private UpdateService Service() => new(false, new UpdateManager(new SimpleFileSource(new DirectoryInfo(Feed)), null, Locator));
 
     [AvaloniaFact]
     public async Task Window_OffersAndDownloadsNewerRelease_UnlessInSteamMode()
     {
         VelopackApp.Build().SetArgs([]).SetAutoApplyOnStartup(false)
-            .SetLocator(new TestVelopackLocator("GallaVan", "1.0.0", Packages, null, null, null, "test")).Run();
+            .SetLocator(Locator).Run();
         using var server = new ReleaseServer();
         foreach (var file in Directory.GetFiles(Feed)) server.Files["launcher/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
         Environment.SetEnvironmentVariable("GALLAVAN_RELEASES_ROOT", server.Root);
@@ -92,7 +86,7 @@ public sealed class UpdateTests : IDisposable
         UpdateService.UpdateFailed += onFailed;
         try
         {
-            Assert.False(await service.DownloadUpdatesAsync(info!, new Recorder()));
+            Assert.False(await service.DownloadUpdatesAsync(info!, new Progress<int>()));
         }
         finally
         {

@@ -44,23 +44,23 @@ public sealed class WindowTests : IDisposable
     /// The window against the tests' own platform, signed in after its first latest-build check; the folder
     /// picker answers with the next folder in _picked.
     /// </summary>
-    private async Task<(MainWindow Window, MainWindowViewModel Vm)> OpenOnPlatformAsync()
+    private async Task<MainWindowViewModel> OpenOnPlatformAsync()
     {
         Environment.SetEnvironmentVariable("GALLAVAN_API_ROOT", _server.Root);
         Environment.SetEnvironmentVariable("GALLAVAN_RELEASES_ROOT", _server.Root);
-        var (window, vm) = Open();
+        var (_, vm) = Open();
         vm.PickInstallFolderAsync = _ => Task.FromResult<string?>(_picked.Dequeue());
         await Until(() => vm.PlatformAnswered || vm.HasError);
         (vm.Auth.Email, vm.Auth.Password) = ("ann@x.io", "secret123");
         await vm.Auth.SignInCommand.ExecuteAsync(null);
-        return (window, vm);
+        return vm;
     }
 
     private async Task<MainWindowViewModel> InstalledAsync(params (string Path, string Text)[] files)
     {
         _server.Publish("1.0.0", files);
         _picked.Enqueue(Path.Combine(_dir, "games"));
-        var (_, vm) = await OpenOnPlatformAsync();
+        var vm = await OpenOnPlatformAsync();
         await vm.PrimaryActionCommand.ExecuteAsync(null);
         Assert.Equal(LauncherState.ReadyToPlay, vm.State);
         return vm;
@@ -193,7 +193,7 @@ public sealed class WindowTests : IDisposable
     [AvaloniaFact]
     public async Task LatestBuildCheck_ShowsNoBuildWithRetry_ThenRetryOffersInstall()
     {
-        var (_, vm) = await OpenOnPlatformAsync();
+        var vm = await OpenOnPlatformAsync();
         Assert.Equal(L("status.no_build_published"), vm.ErrorMessage);
         Assert.False(vm.CurrentServerOnline);
         Assert.False(vm.PrimaryActionCommand.CanExecute(null));
@@ -214,7 +214,7 @@ public sealed class WindowTests : IDisposable
         File.WriteAllText(blocker, "");
         _picked.Enqueue(blocker);
         _picked.Enqueue(Path.Combine(_dir, "games"));
-        var (_, vm) = await OpenOnPlatformAsync();
+        var vm = await OpenOnPlatformAsync();
 
         await vm.PrimaryActionCommand.ExecuteAsync(null);
         Assert.Equal(L("install.location.not_writable"), vm.StatusLine);
@@ -233,6 +233,8 @@ public sealed class WindowTests : IDisposable
     public async Task Patch_FetchesOnlyWhatChanged_AndShowsTheNewVersion()
     {
         var vm = await InstalledAsync(("same.pak", "same"), ("changed.pak", "old"));
+        var leftover = Path.Combine(Client, "stale.pak" + PatchService.TempSuffix);
+        File.WriteAllText(leftover, "x");
         _server.Publish("1.0.1", ("same.pak", "same"), ("changed.pak", "new!"), ("added.pak", "added"));
         await vm.RefreshStateAsync();
         Assert.Equal(L("primary.start_patch"), vm.PrimaryActionLabel);
@@ -241,6 +243,7 @@ public sealed class WindowTests : IDisposable
         await vm.PrimaryActionCommand.ExecuteAsync(null);
         Assert.Equal(["added.pak", "changed.pak"], _server.Requests.Where(r => r.EndsWith(".pak")).Select(Path.GetFileName).Order());
         Assert.Equal("new!", File.ReadAllText(Path.Combine(Client, "changed.pak")));
+        Assert.False(File.Exists(leftover));
         Assert.Equal((LauncherState.ReadyToPlay, $"{L("footer.installed.prefix")} 1.0.1"), (vm.State, vm.InstalledVersionLabel));
     }
 
