@@ -45,6 +45,12 @@ public static class ColorConverter
     public static readonly IValueConverter Instance = new FuncValueConverter<Color, IBrush>(c => new SolidColorBrush(c));
 }
 
+/// <summary>Patch notes text to the blocks the window's MarkdownBlock template draws.</summary>
+public static class PatchNotesBlocksConverter
+{
+    public static readonly IValueConverter Instance = new FuncValueConverter<string?, IReadOnlyList<MarkdownBlock>>(n => PatchNotesMarkdown.Parse(n ?? ""));
+}
+
 /// <summary>True only for the one screen each instance names.</summary>
 public static class ContentVisibilityConverter
 {
