@@ -82,6 +82,12 @@ public sealed class AuthService
             )
             .ConfigureAwait(false);
 
+        // A 401 here means the refresh token itself was refused, so it counts as SessionExpired.
+        if (!result.IsSuccess && result.Error == AuthErrorCode.Unauthorized)
+        {
+            result = AuthResult<TokenPair>.Fail(AuthErrorCode.SessionExpired);
+        }
+
         // Only a SessionExpired failure wipes local state; network or server errors leave the
         // refresh token in place so a later retry can still succeed.
         if (!result.IsSuccess && result.Error == AuthErrorCode.SessionExpired)

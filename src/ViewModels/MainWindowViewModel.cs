@@ -634,9 +634,8 @@ public partial class MainWindowViewModel : ViewModelBase
             Dispatcher.UIThread.Post(() => LauncherUpdateDownloadProgress = p);
         });
 
-        // ConfigureAwait(false) means the lines after this may run off the UI thread while they
-        // set bound properties.
-        var success = await _updateService.DownloadUpdatesAsync(info, progress).ConfigureAwait(false);
+        // Awaited on the UI thread, because the lines after this set bound properties.
+        var success = await _updateService.DownloadUpdatesAsync(info, progress);
 
         IsLauncherUpdateDownloading = false;
 
@@ -800,8 +799,9 @@ public partial class MainWindowViewModel : ViewModelBase
             case LauncherState.NotInstalled:
             case LauncherState.PatchAvailable:
                 await DownloadAndInstallAsync();
-                // The state is read again from disk after installing, so auto-start runs only when
-                // the install really reached ReadyToPlay.
+                // An error the install left stays shown. Otherwise the state is read again from disk,
+                // so auto-start runs only when the install really reached ReadyToPlay.
+                if (HasError) break;
                 await RefreshStateAsync();
                 if (AutoStartAfterPatching && State == LauncherState.ReadyToPlay) await LaunchGameAsync();
                 break;
@@ -914,9 +914,10 @@ public partial class MainWindowViewModel : ViewModelBase
 
         var repaired = await _patchService.RepairAsync(baseUrl, fileManifest, InstallDir, damaged, repairProgress, pause, ct);
 
-        // The message shows the checked file count and the count RepairAsync returned.
-        StatusLine = Format(Loc["status.verify_repaired"], result.FilesChecked, repaired);
+        // Set after the refresh, whose "checking" text would replace it. The message shows the
+        // checked file count and the count RepairAsync returned.
         await RefreshStateAsync();
+        StatusLine = Format(Loc["status.verify_repaired"], result.FilesChecked, repaired);
     }
 
     [RelayCommand(CanExecute = nameof(CanPauseTransfer))]
@@ -1208,13 +1209,11 @@ public partial class MainWindowViewModel : ViewModelBase
             // Rethrown so RunJobAsync reports a cancel instead of an error.
             throw;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            // Map the fetch failure to a user-safe message shown in the error row.
-            ErrorMessage = ClassifyJobErrorMessage(ex);
-            // Returning here after setting ErrorMessage means RunJobAsync sees success and clears
-            // the retry target; the caller then refreshes state and skips auto-start.
-            return;
+            // Rethrown so RunJobAsync maps the fetch failure to a user-safe message in the error row
+            // and keeps the job for Retry.
+            throw;
         }
 
         var progress = new Progress<PatchProgress>(p =>

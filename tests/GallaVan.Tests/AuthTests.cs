@@ -180,6 +180,7 @@ public class AuthTests
 
     [Theory]
     [InlineData("resend", 401, "", "", AuthErrorCode.Unauthorized)]
+    [InlineData("refresh", 401, "session_expired", "", AuthErrorCode.SessionExpired)]
     [InlineData("resend", 502, "", "", AuthErrorCode.Internal)]
     [InlineData("resend", 418, "", "", AuthErrorCode.Unknown)]
     [InlineData("resend", 400, "rate_limited", "", AuthErrorCode.RateLimited)]
@@ -195,6 +196,7 @@ public class AuthTests
         {
             "login" => (await svc.LoginAsync("a@x.io", "p")).Error,
             "register" => (await svc.RegisterAsync("a@x.io", "a", "p", "2000-01-01")).Error,
+            "refresh" => (await svc.RefreshAsync("r0")).Error,
             _ => (await svc.ResendVerificationAsync("a@x.io")).Error,
         };
         Assert.Equal(expected, error);

@@ -54,9 +54,12 @@ public sealed class UpdateTests : IDisposable
             for (var i = 0; i < 250 && !vm.IsLauncherUpdateAvailable; i++) await Task.Delay(20);
             Assert.Equal((true, "2.0.0"), (vm.IsLauncherUpdateAvailable, vm.LauncherUpdateVersion));
 
+            // The row's bound flag changes on the UI thread only.
+            var offUiThread = false;
+            vm.PropertyChanged += (_, e) => offUiThread |= e.PropertyName == nameof(vm.IsLauncherUpdateDownloading) && !Dispatcher.UIThread.CheckAccess();
             await vm.ApplyLauncherUpdateCommand.ExecuteAsync(null);
             Dispatcher.UIThread.RunJobs();
-            Assert.Equal((false, 100), (vm.IsLauncherUpdateDownloading, vm.LauncherUpdateDownloadProgress));
+            Assert.Equal((false, 100, false), (vm.IsLauncherUpdateDownloading, vm.LauncherUpdateDownloadProgress, offUiThread));
             Assert.True(File.Exists(Path.Combine(Packages, Package)));
 
             // The next launcher runs in steam mode.

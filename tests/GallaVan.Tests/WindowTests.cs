@@ -95,6 +95,7 @@ public sealed class WindowTests : IDisposable
         vm.ReduceMotion = !vm.ReduceMotion;
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("status under test", Find<TextBlock>(window, "StatusMessage").Text);
+        Assert.NotNull(Find<TextBlock>(window, "StatusMessage").Foreground);
         window.Close();
     }
 
@@ -229,6 +230,22 @@ public sealed class WindowTests : IDisposable
         Assert.Equal($"{L("footer.installed.prefix")} 1.0.0", vm.InstalledVersionLabel);
     }
 
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Install_FailingFileListOrUnsafePath_KeepsTheErrorShown(bool unsafePath)
+    {
+        _server.Publish("1.0.0", ("a.pak", "a"), (unsafePath ? "../evil.pak" : "b.pak", "b"));
+        if (!unsafePath) _server.Files.TryRemove($"game/{ReleaseServer.Channel}/files.json", out _);
+        _picked.Enqueue(Path.Combine(_dir, "games"));
+        var vm = await OpenOnPlatformAsync();
+
+        await vm.PrimaryActionCommand.ExecuteAsync(null);
+        Assert.Equal(L(unsafePath ? "status.error_unsafe_update" : "status.error_unreachable"), vm.ErrorMessage);
+        // A failed file list is offered for Retry; an unsafe path would fail the same way again.
+        Assert.Equal((LauncherState.NotInstalled, true, !unsafePath), (vm.State, vm.IsDownloadPanelVisible, vm.RetryCommand.CanExecute(null)));
+    }
+
     [AvaloniaFact]
     public async Task Patch_FetchesOnlyWhatChanged_AndShowsTheNewVersion()
     {
@@ -252,12 +269,10 @@ public sealed class WindowTests : IDisposable
     {
         var vm = await InstalledAsync(("ok.pak", "fine"), ("base.pak", "abcd"));
         File.WriteAllText(Path.Combine(Client, "base.pak"), "abce");
-        var statuses = new List<string>();
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.StatusLine)) statuses.Add(vm.StatusLine); };
 
         await vm.VerifyFilesCommand.ExecuteAsync(null);
         Assert.Equal("abcd", File.ReadAllText(Path.Combine(Client, "base.pak")));
-        Assert.Contains(string.Format(L("status.verify_repaired"), 2, 1), statuses);
+        Assert.Equal(string.Format(L("status.verify_repaired"), 2, 1), vm.StatusLine);
         Assert.Equal("", vm.ErrorMessage);
     }
 
