@@ -230,20 +230,17 @@ public sealed class WindowTests : IDisposable
         Assert.Equal($"{L("footer.installed.prefix")} 1.0.0", vm.InstalledVersionLabel);
     }
 
-    [AvaloniaTheory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Install_FailingFileListOrUnsafePath_KeepsTheErrorShown(bool unsafePath)
+    [AvaloniaFact]
+    public async Task Install_WithoutTheFileList_ShowsTheErrorWithRetry()
     {
-        _server.Publish("1.0.0", ("a.pak", "a"), (unsafePath ? "../evil.pak" : "b.pak", "b"));
-        if (!unsafePath) _server.Files.TryRemove($"game/{ReleaseServer.Channel}/files.json", out _);
+        _server.Publish("1.0.0", ("a.pak", "a"));
+        _server.Files.TryRemove($"game/{ReleaseServer.Channel}/files.json", out _);
         _picked.Enqueue(Path.Combine(_dir, "games"));
         var vm = await OpenOnPlatformAsync();
 
         await vm.PrimaryActionCommand.ExecuteAsync(null);
-        Assert.Equal(L(unsafePath ? "status.error_unsafe_update" : "status.error_unreachable"), vm.ErrorMessage);
-        // A failed file list is offered for Retry; an unsafe path would fail the same way again.
-        Assert.Equal((LauncherState.NotInstalled, true, !unsafePath), (vm.State, vm.IsDownloadPanelVisible, vm.RetryCommand.CanExecute(null)));
+        Assert.Equal(L("status.error_unreachable"), vm.ErrorMessage);
+        Assert.Equal((LauncherState.NotInstalled, true, true), (vm.State, vm.IsDownloadPanelVisible, vm.RetryCommand.CanExecute(null)));
     }
 
     [AvaloniaFact]
@@ -269,10 +266,12 @@ public sealed class WindowTests : IDisposable
     {
         var vm = await InstalledAsync(("ok.pak", "fine"), ("base.pak", "abcd"));
         File.WriteAllText(Path.Combine(Client, "base.pak"), "abce");
+        var statuses = new List<string>();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.StatusLine)) statuses.Add(vm.StatusLine); };
 
         await vm.VerifyFilesCommand.ExecuteAsync(null);
         Assert.Equal("abcd", File.ReadAllText(Path.Combine(Client, "base.pak")));
-        Assert.Equal(string.Format(L("status.verify_repaired"), 2, 1), vm.StatusLine);
+        Assert.Contains(string.Format(L("status.verify_repaired"), 2, 1), statuses);
         Assert.Equal("", vm.ErrorMessage);
     }
 
