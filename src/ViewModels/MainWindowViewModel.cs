@@ -1206,13 +1206,8 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         catch (OperationCanceledException)
         {
-            // Rethrown so RunJobAsync reports a cancel instead of an error.
-            throw;
-        }
-        catch (Exception)
-        {
-            // Rethrown so RunJobAsync maps the fetch failure to a user-safe message in the error row
-            // and keeps the job for Retry.
+            // Rethrown so RunJobAsync reports a cancel instead of an error; other fetch failures
+            // reach RunJobAsync too, which shows them in the error row and keeps the job for Retry.
             throw;
         }
 
