@@ -20,9 +20,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        // The news rows and the patch-note blocks are built in code (MainWindow.cs).
-        DataTemplates.Add(new FuncDataTemplate<NewsItem>((_, _) => (Control)NewsTemplates.Build_6(null!), supportsRecycling: false));
-        DataTemplates.Add(new FuncDataTemplate<MarkdownBlock>((_, _) => (Control)NewsTemplates.Build_7(null!), supportsRecycling: false));
+        // The news rows and the patch-note blocks are built in code (MainWindow.NewsTemplates.cs).
+        DataTemplates.Add(new FuncDataTemplate<NewsItem>((_, _) => NewsTemplates.BuildNewsRow(), supportsRecycling: false));
+        DataTemplates.Add(new FuncDataTemplate<MarkdownBlock>((_, _) => NewsTemplates.BuildMarkdownBlock(), supportsRecycling: false));
         UpdateService.UpdateFailed += OnUpdateFailed;
         // UpdateService is static, so its event would keep this window alive and keep posting to
         // it after it closes unless it is unhooked here.

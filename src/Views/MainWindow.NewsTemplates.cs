@@ -1,8 +1,5 @@
-#pragma warning disable 1591
-
 namespace GallaVan.Views
 {
-    using System;
     using Avalonia;
     using Avalonia.Controls;
     using Avalonia.Data;
@@ -18,7 +15,7 @@ namespace GallaVan.Views
             /// Builds one news row: a button whose content stacks badge, title and date, all bound
             /// against the row's news item as data context.
             /// </summary>
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static Control BuildNewsRow()
             {
                 var button = new Button
                 {
@@ -81,7 +78,7 @@ namespace GallaVan.Views
                 return button;
             }
 
-            public static object Build_7(IServiceProvider serviceProvider)
+            public static Control BuildMarkdownBlock()
             {
                 var block = new TextBlock();
                 block.Classes.Add("md");
