@@ -64,8 +64,8 @@ internal sealed class Program
         // The folder is deleted only if it exists, is named Client, sits directly under
         // ProjectObbetec and holds a .installed marker file. Otherwise nothing on disk is touched.
         if (!info.Exists ||
-            !info.Name.Equals("Client", StringComparison.OrdinalIgnoreCase) ||
-            info.Parent?.Name.Equals("ProjectObbetec", StringComparison.OrdinalIgnoreCase) != true ||
+            !info.Name.Equals(InstallService.ClientSubdir, StringComparison.OrdinalIgnoreCase) ||
+            info.Parent?.Name.Equals(InstallService.AppDirName, StringComparison.OrdinalIgnoreCase) != true ||
             !File.Exists(Path.Combine(root, ".installed")))
         {
             return false;

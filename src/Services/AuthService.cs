@@ -173,11 +173,11 @@ public sealed class AuthService
         CancellationToken ct = default
     )
     {
-        var token = await EnsureAccessTokenAsync(ct).ConfigureAwait(false);
+        var tokenError = await EnsureAccessTokenAsync(ct).ConfigureAwait(false);
 
-        if (token != AuthErrorCode.None)
+        if (tokenError != AuthErrorCode.None)
         {
-            return AuthResult<AccountProfile>.Fail(token);
+            return AuthResult<AccountProfile>.Fail(tokenError);
         }
 
         using var req = Request(HttpMethod.Get, "/api/v1/me", null);
@@ -206,11 +206,11 @@ public sealed class AuthService
         CancellationToken ct = default
     )
     {
-        var token = await EnsureAccessTokenAsync(ct).ConfigureAwait(false);
+        var tokenError = await EnsureAccessTokenAsync(ct).ConfigureAwait(false);
 
-        if (token != AuthErrorCode.None)
+        if (tokenError != AuthErrorCode.None)
         {
-            return AuthResult<LaunchTicket>.Fail(token);
+            return AuthResult<LaunchTicket>.Fail(tokenError);
         }
 
         using var req = Request(
