@@ -1,14 +1,5 @@
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Velopack;
-using GallaVan.Services;
-using System;
-using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Media.Imaging;
-using GallaVan.Models;
-using System.Buffers.Binary;
 
 namespace GallaVan.ViewModels
 {

@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -22,7 +21,6 @@ using GallaVan.Models;
 using System.Globalization;
 using GallaVan.Services;
 using GallaVan.ViewModels.Screens;
-using System.ComponentModel;
 using Velopack;
 
 namespace GallaVan.ViewModels;
@@ -137,7 +135,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public const string EtaUnknown = "--:--:--";
 
     [ObservableProperty]
-    private string _downloadSpeedLabel = $"{FormatSpeed(0)}";
+    private string _downloadSpeedLabel = FormatSpeed(0);
 
     [ObservableProperty]
     private bool _autoStartAfterPatching;
@@ -237,7 +235,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Set by the view; while it is null a fresh install skips the folder prompt and installs into
     /// the current InstallDir.
     /// </summary>
-    public System.Func<string, Task<string?>>? PickInstallFolderAsync { get; set; }
+    public Func<string, Task<string?>>? PickInstallFolderAsync { get; set; }
 
     public ObservableCollection<Region> Regions { get; } = new()
     {
@@ -318,9 +316,9 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private static string ResolveLauncherVersion()
     {
-        var asm = System.Reflection.Assembly.GetExecutingAssembly();
+        var asm = Assembly.GetExecutingAssembly();
         var informational = asm
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(informational))
         {
@@ -558,7 +556,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 PrimaryActionCommand.NotifyCanExecuteChanged();
                 OnPropertyChanged(nameof(IsSignInRequired));
-            OnPropertyChanged(nameof(PrimaryActionTooltip));
+                OnPropertyChanged(nameof(PrimaryActionTooltip));
             }
         };
         // These calls are not awaited, so the constructor returns before sign-in, manifest, news
@@ -771,7 +769,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
             // The fixed subfolder is appended, so choosing "D:\Games" installs into
             // "D:\Games\ProjectObbetec\Client".
-            var targetClientDir = Path.Combine(selectedDir, "ProjectObbetec", "Client");
+            var targetClientDir = Path.Combine(selectedDir, InstallService.AppDirName, InstallService.ClientSubdir);
 
             // Check the target location before installing into it.
             var location = InstallLocationGuard.Validate(targetClientDir, LatestManifest?.Client?.Size);

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         DataContextChanged += OnDataContextChanged;
         // Runs on every DataContext change. Only a MainWindowViewModel context gets its Settings
         // hooked; any other context attaches nothing.
-        DataContextChanged += (_, _) => DetachAndAttachSettingsVm();
+        DataContextChanged += (_, _) => AttachSettingsHandler();
 
         // A DataContext set during InitializeComponent raises no later change, so attach here as
         // well as in the handler.
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             // Also posted to the UI thread, because window classes and brushes must be
             // changed there.
             if (e.PropertyName == nameof(MainWindowViewModel.ReduceMotion))
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => ApplyReduceMotion(vm.ReduceMotion));
+                Dispatcher.UIThread.Post(() => ApplyReduceMotion(vm.ReduceMotion));
         };
     }
 
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         tb.ClearValue(TextBlock.ForegroundProperty);
     }
 
-    private void DetachAndAttachSettingsVm()
+    private void AttachSettingsHandler()
     {
         if (DataContext is MainWindowViewModel vm)
             vm.Settings.PropertyChanged += OnSettingsPropertyChanged;
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     {
         // UpdateFailed may be raised off the UI thread; DataContext is read when the posted work
         // runs, not when the event fires.
-        global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        Dispatcher.UIThread.Post(() =>
         {
             if (DataContext is MainWindowViewModel vm)
             {
@@ -285,8 +285,8 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             // Only the exception type name is logged.
-            global::System.Diagnostics.Trace.TraceError("Settings dialog failed: {0}", ex.GetType().Name);
-            vm.StatusLine = GallaVan.Services.LocalizationService.Instance["status.error_settings"];
+            System.Diagnostics.Trace.TraceError("Settings dialog failed: {0}", ex.GetType().Name);
+            vm.StatusLine = LocalizationService.Instance["status.error_settings"];
         }
     }
 }
